@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Zendara
 {
-  class ProcessManagementModule : AppModule
+  public class ProcessManagementModule : AppModule
   {
     [DllImport("zendara_mt.dll", CallingConvention = CallingConvention.Cdecl)]
     public static extern System.IntPtr DX_getProcessManagementModule();
@@ -24,6 +24,9 @@ namespace Zendara
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void DX_CALLBACK(int p_result, Uuid p_uuid);
     
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void DX_START_CALLBACK(System.IntPtr p_result);
+    
     public struct StartParams
     {
       public int m_startTimeout;
@@ -31,10 +34,10 @@ namespace Zendara
       public bool m_distribute;
       public Uuid m_targetServer;
       public string m_path;
-      public string[] m_args;
+      public string m_args;
       public int m_numArgs;
       public System.IntPtr m_token;
-      public StartCallback m_callback;
+      public DX_START_CALLBACK m_callback;
     }
     
     public struct StartResult
@@ -63,10 +66,12 @@ namespace Zendara
     {
       private DX_CALLBACK m_callback;
       private ProcessManagementModule m_outer;
+      internal DX_START_CALLBACK m_native;
       public CallbackWrapper(DX_CALLBACK p_callback, ProcessManagementModule p_outer)
       {
         m_callback = p_callback;
         m_outer = p_outer;
+        m_native = callback;
         m_outer.m_callbacks.Add(this, null);
       }
       
@@ -122,11 +127,12 @@ namespace Zendara
       p.m_distribute = true;
       p.m_targetServer = new Uuid();
       p.m_path = p_path;
-      p.m_args = p_args;
       // A null p_args throws here before any native call.
       p.m_numArgs = p_args.GetLength(0);
+      // The arguments reach native code as one string, each followed by a null byte.
+      p.m_args = string.Join("\0", p_args);
       p.m_token = new System.IntPtr();
-      p.m_callback = new CallbackWrapper(p_callback, this);
+      p.m_callback = new CallbackWrapper(p_callback, this).m_native;
       
       return DX_ProcessManagementModule_startClient(m_module, p);
     }

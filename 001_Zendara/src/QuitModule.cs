@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace Zendara
 {
-  class QuitModule : AppModule
+  public class QuitModule : AppModule
   {
     [DllImport("zendara_mt.dll", CallingConvention = CallingConvention.Cdecl)]
     public static extern System.IntPtr DX_getQuitModule();
@@ -74,14 +74,13 @@ namespace Zendara
     }
     
     /// <summary>
-    /// Success and failure handlers are empty; the results of a quit request are otherwise not
-    /// surfaced.
+    /// Called with the result of a quit request; a subclass overrides them to learn it.
     /// </summary>
-    protected void onSuccess()
+    protected virtual void onSuccess()
     {
     }
     
-    protected void onFailure()
+    protected virtual void onFailure()
     {
     }
   }
