@@ -979,11 +979,11 @@ void DX_Proxy_callMethod(DX_Proxy *p_proxy, int p_methodIndex, DX_MethodResultHa
 
 void DX_Proxy_getParamUuid(DX_Proxy *p_proxy, DX_Uuid *p_param, DX_Uuid *p_dest, int **p_manager)
 {
-  // Object.Native and Proxy.Native both start with the uuid; the manager counts the parameters.
+  // Object.Native and Proxy.Native both start with the uuid. Uuids are known from init here, so
+  // the manager has nothing to wait for: it only marks the call as having object parameters.
   *p_dest = *p_param;
   if (!*p_manager)
     *p_manager = calloc(1, sizeof(int));
-  ++**p_manager;
 }
 
 void DX_Proxy_callMethodLater(DX_Proxy *p_proxy, int p_methodIndex, DX_MethodResultHandler *p_handler, int p_timeout, int *p_paramUuidManager)
