@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using Xunit;
 
@@ -29,6 +30,19 @@ namespace Zendara.Tests
       Assert.Equal(Proxy.methodSuccess, result);
       Assert.Equal(13, sum);
       Assert.Equal(other.getUuid().m_id, paramUuid);
+    }
+
+    [Fact]
+    public void ResultArrivesAfterACollection()
+    {
+      Box master = new Box("/collecting", "Collecting");
+      master.method(0, p_params => {
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        return true;
+      });
+      master.publish(0);
+      Assert.Equal("success", subscribe(subscribable("Collecting")).call(0));
     }
 
     [Fact]

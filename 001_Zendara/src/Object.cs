@@ -136,6 +136,7 @@ namespace Zendara
 		~Object()
 		{
 			destroy();
+			Marshal.FreeCoTaskMem(m_DX_nativePtr);
 		}
 
 		public IntPtr getPtr()
@@ -335,8 +336,9 @@ namespace Zendara
 		public void setMetadata(byte[] p_data)
 		{
 			read();
-			// The metadata is copied into unmanaged memory that this object owns, and destroy()
-			// frees it.
+			// The metadata is copied into unmanaged memory that this object owns. A new block
+			// replaces and frees the earlier one, and destroy() frees the last.
+			Marshal.FreeCoTaskMem(m_DX_native.m_metadata);
 			m_DX_native.m_metadata = Marshal.AllocCoTaskMem(p_data.Length);
 			Marshal.Copy(p_data, 0, m_DX_native.m_metadata, p_data.Length);
 			m_DX_native.m_metadataLength = (uint) p_data.Length;

@@ -145,7 +145,7 @@ namespace Zendara
 
     // The native Proxy class does not store the addresses of the C# callbacks
     // provided in addStateChangeCallback, so storing them here is necessary.
-    internal static List<CallbackImpl> ms_DX_callbacks = new List<CallbackImpl>();
+    internal List<CallbackImpl> m_DX_callbacks = new List<CallbackImpl>();
     
     private static Native.DeserializeCallback ms_DX_deserializeCallback;
 
@@ -239,9 +239,10 @@ namespace Zendara
     public void addStateChangeCallback(ProxyCallback p_callback)
     {
       CallbackImpl call = new CallbackImpl(p_callback);
-      ms_DX_callbacks.Add(call);
-      // The CallbackImpl is held in ms_DX_callbacks so the garbage collector does not reclaim the
-      // delegate that native code keeps calling.
+      m_DX_callbacks.Add(call);
+      // The CallbackImpl is held in m_DX_callbacks, and this Proxy in the registry until native
+      // code destroys it, so the garbage collector does not reclaim the delegate that native code
+      // keeps calling.
       DX_Proxy_addStateChangeCallback(m_DX_nativePtr, call.m_nativeCallback);
     }
 
@@ -252,7 +253,7 @@ namespace Zendara
     public void addDeletionCallback(ProxyCallback p_callback)
     {
       CallbackImpl call = new CallbackImpl(p_callback);
-      ms_DX_callbacks.Add(call);
+      m_DX_callbacks.Add(call);
       DX_Proxy_addDeletionCallback(m_DX_nativePtr, call.m_nativeCallback);
     }
 
@@ -294,7 +295,7 @@ namespace Zendara
     public void addOrphanCallback(ProxyCallback p_callback)
     {
       CallbackImpl call = new CallbackImpl(p_callback);
-      ms_DX_callbacks.Add(call);
+      m_DX_callbacks.Add(call);
       DX_Proxy_addOrphanCallback(m_DX_nativePtr, call.m_nativeCallback);
     }
 
@@ -303,7 +304,7 @@ namespace Zendara
     public void addAdoptionCallback(ProxyCallback p_callback)
     {
       CallbackImpl call = new CallbackImpl(p_callback);
-      ms_DX_callbacks.Add(call);
+      m_DX_callbacks.Add(call);
       DX_Proxy_addAdoptionCallback(m_DX_nativePtr, call.m_nativeCallback);
     }
 
@@ -486,7 +487,8 @@ namespace Zendara
         m_callback = p_callback;
         m_proxy = p_proxy;
       
-        MethodResultHandler handler = new MethodResultHandler(handleResult);
+        m_wrapperFunc = handleResult;
+        MethodResultHandler handler = new MethodResultHandler(m_wrapperFunc);
         m_marshalled = Marshal.AllocCoTaskMem(Marshal.SizeOf(handler));
         Marshal.StructureToPtr(handler, m_marshalled, false);
         ms_cache.Add(this, null);
@@ -520,6 +522,8 @@ namespace Zendara
       
       private MethodResultCallback m_callback;
       private Proxy m_proxy;
+      // Native code holds only a function pointer to this delegate, so it is kept here
+      private MethodResultHandler.WrapperFunc m_wrapperFunc;
       internal System.IntPtr m_marshalled;
     }
   }
