@@ -234,12 +234,12 @@ namespace Zendara
 				// The native call writes the uuid straight to memory, so the stream position is
 				// advanced by 12 bytes by hand to stay after it. A null contained object still
 				// takes up those 12 bytes.
-				stream.Seek(12, SeekOrigin.Current);
+				stream.Seek(Uuid.sizeBytes, SeekOrigin.Current);
 			}
 			else
 			{
 				DX_Object_getContainedUuid(m_DX_nativePtr, IntPtr.Zero, uuidPtr);
-				stream.Seek(12, SeekOrigin.Current);
+				stream.Seek(Uuid.sizeBytes, SeekOrigin.Current);
 			}
 		}
 		

@@ -412,7 +412,7 @@ namespace Zendara
     protected void getParamUuid<T>(MethodCallContext p_context, T p_param) where T : ObjWrapper
     {
       DX_Proxy_getParamUuid(m_DX_nativePtr, p_param.getPtr(), new System.IntPtr(p_context.m_ptr.ToInt64() + p_context.m_stream.Position), ref p_context.m_paramUuidManager);
-      p_context.m_stream.Seek(12, System.IO.SeekOrigin.Current);
+      p_context.m_stream.Seek(Uuid.sizeBytes, System.IO.SeekOrigin.Current);
     }
     
     protected void callMethod(MethodCallContext p_context, int p_methodIndex, int p_timeout, MethodResultCallback p_callback)

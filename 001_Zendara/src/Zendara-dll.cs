@@ -15,7 +15,7 @@ namespace Zendara
         /// <summary>
         /// With 3 ints of 4 bytes each, this is 12 bytes.
         /// </summary>
-        public const int sizeBytes = 3 * sizeof(int);
+        public const int sizeBytes = size * sizeof(int);
         /// <summary>
         /// Marshalled inline as exactly 3 ints, so m_id must hold 3 elements.
         /// </summary>
