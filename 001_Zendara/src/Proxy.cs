@@ -77,7 +77,7 @@ namespace Zendara
 
     protected abstract void deserialize(BinaryReader p_data);
 
-    public delegate void MethodResultCallback(Proxy p_proxy, int p_result, System.IO.BinaryReader m_data);
+    public delegate void MethodResultCallback(Proxy p_proxy, int p_result, System.IO.BinaryReader p_data);
 
     ////////////////////////////////////////////////////////////////////////
     //

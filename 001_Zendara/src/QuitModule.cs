@@ -35,11 +35,11 @@ namespace Zendara
     {
       // Delegates are kept in fields so native code can keep calling them after the constructor
       // returns; local delegates could be collected.
-      m_successFunc = delegate(System.IntPtr p_agent)
+      m_successFunc = delegate(System.IntPtr p_module)
       {
         onSuccess();
       };
-      m_failedFunc = delegate(System.IntPtr p_agent)
+      m_failedFunc = delegate(System.IntPtr p_module)
       {
         onFailure();
       };
